@@ -25,6 +25,12 @@ public sealed record ReleaseDescription(
     ReleasePackage Package,
     string? Notes);
 
+/// <summary>
+/// The package a release names: its file under packages/VERSION/, its exact size and SHA-256 in
+/// lowercase hex, and the folder inside the archive that holds the build (empty: the whole archive).
+/// </summary>
+public sealed record ReleasePackage(string File, long Size, string Sha256, string Root);
+
 public static partial class ReleaseDescriptionParser
 {
     public const int SupportedSchema = 1;

@@ -15,6 +15,11 @@ public readonly record struct ReleaseVersion(int Major, int Minor, int Patch) : 
 {
     private const int MaximumPart = 99_999;
 
+    /// <summary>
+    /// Версия, которую не удалось определить: 0.0.0 не выпускается, поэтому сборка с ней не считается релизом.
+    /// </summary>
+    public static readonly ReleaseVersion Unknown = default;
+
     public static bool TryParse(string? text, out ReleaseVersion version)
     {
         version = default;

@@ -62,11 +62,11 @@ public sealed class UpdateClient
             return Failed(failure);
         }
 
-        // An equal or older release counts as Current. Nothing is staged and no version is
+        // An equal or older release counts as UpToDate. Nothing is staged and no version is
         // reported.
         if (release.Version <= _options.CurrentVersion)
         {
-            return new UpdateOutcome(UpdateStatus.Current);
+            return new UpdateOutcome(UpdateStatus.UpToDate);
         }
 
         // Required is true only when the feed gives a minimum that is above the running version.
