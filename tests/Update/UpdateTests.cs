@@ -154,6 +154,34 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
+    public void Apply_command_survives_its_own_argument_list()
+    {
+        var command = new ApplyCommand(Path.GetFullPath(_dir), 42, "App.EXE", ["--tray", "a b"], "CalsaZa.Update.0f");
+
+        var parsed = ApplyCommand.TryParse([.. command.ToArguments()]);
+
+        Assert.NotNull(parsed);
+        Assert.Equal((command.InstallDirectory, 42, "App.EXE", "CalsaZa.Update.0f"), (parsed.InstallDirectory, parsed.WaitProcessId, parsed.ExecutableName, parsed.ReadySignal));
+        Assert.Equal(["--tray", "a b"], parsed.RelaunchArguments);
+    }
+
+    [Theory]
+    [InlineData("--install-dir relative --wait-pid 1 --executable a.exe")]
+    [InlineData("--install-dir {0} --wait-pid 0 --executable a.exe")]
+    [InlineData("--install-dir {0} --wait-pid -1 --executable a.exe")]
+    [InlineData("--install-dir {0} --wait-pid 1 --executable sub/a.exe")]
+    [InlineData("--install-dir {0} --wait-pid 1 --executable a.sh")]
+    [InlineData("--install-dir {0} --wait-pid 1 --executable a.exe --ready-signal Global\\x")]
+    [InlineData("--install-dir {0} --wait-pid 1 --executable a.exe --other x")]
+    [InlineData("--install-dir {0} --wait-pid 1 --executable")]
+    public void Apply_command_refuses_what_it_does_not_expect(string tail)
+    {
+        string[] arguments = [UpdateArguments.Apply, .. string.Format(tail, Path.GetFullPath(_dir)).Split(' ')];
+
+        Assert.Null(ApplyCommand.TryParse(arguments));
+    }
+
+    [Fact]
     public void Installer_leaves_the_installation_when_the_source_is_missing()
     {
         var install = Folder("install", "old");
