@@ -102,4 +102,7 @@ public enum RemoteEndReason
     AppExit,
     ConnectionTimeout,
     ServerEnded,
+    Failed,
+    ScreenPublishingFailed,
+    DeviceDisconnected,
 }
