@@ -7,22 +7,6 @@
  */
 namespace CalsaZa.Remote.Session;
 
-/// <summary>Как поданное сообщение <c>remote.requested</c> разобрали.</summary>
-public enum OfferOutcome
-{
-    /// <summary>Запрос показан пользователю.</summary>
-    Shown,
-
-    /// <summary>Уже идёт показ или сеанс: новый запрос молча отброшен.</summary>
-    IgnoredBusy,
-
-    /// <summary>Этот сеанс уже встречался: повтор или отставшее сообщение.</summary>
-    IgnoredReplay,
-
-    /// <summary>Недавно отказались: запрос отброшен молча.</summary>
-    IgnoredCooldown,
-}
-
 /// <summary>
 /// Состояние согласия на подключение. Сетевое общение не трогает; запрос ждёт до двух минут.
 /// </summary>

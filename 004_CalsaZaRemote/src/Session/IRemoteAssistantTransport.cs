@@ -22,7 +22,7 @@ namespace CalsaZa.Remote.Session;
 public interface IRemoteAssistantApi
 {
     /// <summary>The session request currently waiting for this client, if any.</summary>
-    Task<RemoteSessionRequest> GetPendingAsync(CancellationToken ct);
+    Task<RemoteSessionRequest?> GetPendingAsync(CancellationToken ct);
 
     /// <summary>Whether the given conversation and number belong to this client.</summary>
     Task<bool> IsOwnConversationAsync(Guid conversationId, string number, CancellationToken ct);

@@ -195,7 +195,7 @@ public sealed partial class RemoteAssistant
         // Marked before the refusal is sent, so the next pass skips this id even while the refusal
         // is still in flight.
         _gate.MarkSeen(sessionId);
-        Deny(sessionId, ConsentDenialReason.Unavailable);
+        Deny(sessionId, ConsentDenialReason.NotDisplayed);
     }
 
     /// <summary>The user's answer to the open request; ignored for any other.</summary>
@@ -214,7 +214,7 @@ public sealed partial class RemoteAssistant
         if (!allow)
         {
             _log("клиент отказал");
-            Deny(sessionId, ConsentDenialReason.Refused);
+            Deny(sessionId, ConsentDenialReason.Declined);
             return;
         }
         _log("клиент разрешил подключение по обращению " + request.ConversationNumber);
@@ -247,6 +247,26 @@ public sealed partial class RemoteAssistant
             // The engineer's own request stays pending and lapses on its own:
             // nothing more arrives here either way.
             _log("отказ не передан: " + e.GetType().Name);
+        }
+    }
+
+    /// <summary>Sends the answer, up to <see cref="ConsentAttempts"/> times, <see cref="_retryDelay"/>
+    /// apart; a refusal by the dispatcher (an error below 500 other than too-many-requests) is not
+    /// retried, and the last failure is thrown.</summary>
+    private async Task SubmitAsync(Guid sessionId, bool granted, ConsentDenialReason? reason)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                await _api.SubmitConsentAsync(sessionId, granted, reason, CancellationToken.None).ConfigureAwait(false);
+                return;
+            }
+            catch (Exception e) when (attempt < ConsentAttempts
+                && e is not DispatcherException { StatusCode: < 500, IsTooManyRequests: false })
+            {
+                await Task.Delay(_retryDelay, _time).ConfigureAwait(false);
+            }
         }
     }
 
@@ -326,8 +346,8 @@ public sealed partial class RemoteAssistant
 
         if (signal.Type == "bye")
         {
-            // Ends with External, so SayGoodbyeAsync sends no bye back to the engineer.
-            Finish(session, RemoteEndReason.External, "Инженер завершил подключение.");
+            // Ends with EngineerStopped, so SayGoodbyeAsync sends no bye back to the engineer.
+            Finish(session, RemoteEndReason.EngineerStopped, "Инженер завершил подключение.");
             return;
         }
 
@@ -416,13 +436,13 @@ public sealed partial class RemoteAssistant
         if (state.Connection == before) return;
 
         _log($"соединение: {state.Connection}");
-        // The first Connected reports Established and opens the clipboard link, once per session;
-        // later ones report Reconnected. Both clear the lost and restart clocks.
+        // The first Connected reports Started and opens the clipboard link, once per session;
+        // later ones report ConnectionRestored. Both clear the lost and restart clocks.
         if (state.Connection == RemoteConnection.Connected)
         {
             _events.Add(session.Id, session.Started
-                ? RemoteSessionEvent.Reconnected
-                : RemoteSessionEvent.Established);
+                ? RemoteSessionEvent.ConnectionRestored
+                : RemoteSessionEvent.Started);
 
             if (!session.Started)
             {
@@ -437,7 +457,7 @@ public sealed partial class RemoteAssistant
         else if (session.LostAt is null && (session.Started || state.Connection == RemoteConnection.Lost))
         {
             session.LostAt = _time.GetTimestamp();
-            if (session.Started) _events.Add(session.Id, RemoteSessionEvent.Lost);
+            if (session.Started) _events.Add(session.Id, RemoteSessionEvent.ConnectionLost);
         }
         // The view keeps showing Lost while the lost clock runs, even if the screen reports
         // Connecting during recovery.
@@ -490,7 +510,7 @@ public sealed partial class RemoteAssistant
         if (_gate.IsExpired)
         {
             _log("клиент не ответил");
-            CancelConsent(ConsentDenialReason.TimedOut);
+            CancelConsent(ConsentDenialReason.Timeout);
             return;
         }
 
@@ -501,7 +521,7 @@ public sealed partial class RemoteAssistant
         // lost timeout below needs a started session.
         if (!session.Started && _time.GetElapsedTime(session.AllowedAt) >= ConnectTimeout)
         {
-            Finish(session, RemoteEndReason.TimedOut, "Инженер не подключился.");
+            Finish(session, RemoteEndReason.ConnectionTimeout, "Инженер не подключился.");
             return;
         }
 
@@ -509,7 +529,7 @@ public sealed partial class RemoteAssistant
         var lost = _time.GetElapsedTime(lostAt);
         if (session.Started && lost >= LostTimeout)
         {
-            Finish(session, RemoteEndReason.TimedOut,
+            Finish(session, RemoteEndReason.ConnectionTimeout,
                 "Связь с инженером потеряна, подключение завершено.");
             return;
         }
@@ -565,10 +585,10 @@ public sealed partial class RemoteAssistant
     /// <summary>Ends the session, or withdraws the consent request being shown.</summary>
     public void End(RemoteEndReason reason)
     {
-        // A shown request is withdrawn as Unavailable, and reason is not used in that case.
+        // A shown request is withdrawn as NotDisplayed, and reason is not used in that case.
         if (_gate.State == ConsentState.Pending)
         {
-            CancelConsent(ConsentDenialReason.Unavailable);
+            CancelConsent(ConsentDenialReason.NotDisplayed);
             return;
         }
         if (_session is { } session) Finish(session, reason, "Подключение завершено.");
@@ -637,8 +657,8 @@ public sealed partial class RemoteAssistant
     /// </summary>
     private async Task SayGoodbyeAsync(Guid sessionId, RemoteSignalChannel channel, RemoteEndReason reason, DateTimeOffset endedAt)
     {
-        // No bye when the engineer ended the session (External) or when it failed.
-        if (reason is not (RemoteEndReason.External or RemoteEndReason.Failed))
+        // No bye when the engineer ended the session (EngineerStopped) or when it failed.
+        if (reason is not (RemoteEndReason.EngineerStopped or RemoteEndReason.Failed))
             await channel.SendByeAsync(reason, ByeTimeout).ConfigureAwait(false);
 
         _events.Add(sessionId, RemoteSessionEvent.Ended, reason, endedAt);
