@@ -49,7 +49,7 @@ public partial class App : System.Windows.Application, IMessageNotifier
         if (options.RequiresElevation)
         {
             // The int returned by the elevated install or removal becomes the process exit code.
-            Shutdown(options.Action == StartupAction.Install
+            Shutdown(options.Action == StartupAction.InstallAgent
                 ? SetupService.InstallAgentElevated(options)
                 : SetupService.RemoveAgentElevated());
             return;

@@ -23,7 +23,7 @@ internal static class Replacement
     {
         // Equal versions and an unknown older version are not offered; only a strictly older one
         // is.
-        return mode == RunMode.SelfInstall && AppVersion.IsRelease(current) && existing is { } e && e < current;
+        return mode == RunMode.Portable && AppVersion.IsRelease(current) && existing is { } e && e < current;
     }
 
     /// <summary>

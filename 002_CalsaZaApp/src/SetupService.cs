@@ -146,7 +146,7 @@ public sealed class SetupService
         try
         {
             var agent = ExtractAgent(directory);
-            return new AgentService().Uninstall(agent) == AgentServiceState.Uninstalled
+            return new AgentService().Uninstall(agent) == AgentServiceState.NotInstalled
                 ? 0
                 : 1;
         }
@@ -178,7 +178,7 @@ public sealed class SetupService
 
             // A child still running after five minutes counts as Failed and is not stopped.
             process.WaitForExit((int)TimeSpan.FromMinutes(5).TotalMilliseconds);
-            return process.HasExited && process.ExitCode == 0 ? SetupOutcome.Applied : SetupOutcome.Failed;
+            return process.HasExited && process.ExitCode == 0 ? SetupOutcome.Done : SetupOutcome.Failed;
         }
         catch (Win32Exception ex) when (ex.NativeErrorCode == NativeErrorCanceledByUser)
         {
