@@ -107,9 +107,9 @@ public partial class App : System.Windows.Application, IMessageNotifier
             _newVersion = version;
             _window?.ApplyNewVersion(version);
         };
-        // Before deactivation any remote session ends as UserStopped; OnDeactivated later ends it
+        // Before deactivation any remote session ends as ClientStopped; OnDeactivated later ends it
         // as DeviceDisconnected.
-        _dispatcher.Deactivating += (_, _) => _remote?.End(RemoteEndReason.UserStopped);
+        _dispatcher.Deactivating += (_, _) => _remote?.End(RemoteEndReason.ClientStopped);
         // Starts come after every handler is attached, so the first events already have
         // subscribers.
         _watcher.Start();
@@ -184,7 +184,7 @@ public partial class App : System.Windows.Application, IMessageNotifier
     {
         // A Windows logoff or shutdown ends any remote session with its own reason before the
         // session ends.
-        _remote?.Shutdown(RemoteEndReason.SystemShutdown);
+        _remote?.Shutdown(RemoteEndReason.UserLogoff);
         base.OnSessionEnding(e);
     }
 

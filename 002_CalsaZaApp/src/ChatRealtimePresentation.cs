@@ -1,5 +1,5 @@
 /*
- * Only TemporarilyUnavailable counts as a warning and produces the fallback notice; every other
+ * Only Failed counts as a warning and produces the fallback notice; every other
  * state yields an empty string, so callers show no status.
  */
 using CalsaZa.Dispatcher;
@@ -9,7 +9,7 @@ namespace CalsaZa.App;
 internal static class ChatRealtimePresentation
 {
     public static bool HasWarning(RealtimeConnectionState state) =>
-        state == RealtimeConnectionState.TemporarilyUnavailable;
+        state == RealtimeConnectionState.Failed;
 
     public static string StatusText(RealtimeConnectionState state) =>
         HasWarning(state)

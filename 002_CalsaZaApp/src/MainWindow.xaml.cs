@@ -141,7 +141,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Remote access reported session request. On UI thread.
     /// </summary>
-    public void ApplyRemoteSession(ConsentRequest request) => _model.ApplyRemote(request);
+    public void ApplyRemoteSession(ConsentRequest? request) => _model.ApplyRemote(request);
 
     /// <summary>
     /// Is remote access unavailable because the WebView2 component is missing.
@@ -470,7 +470,7 @@ public partial class MainWindow : Window
         // Refreshed before branching, so the setup state is current even when the window stays
         // open.
         RefreshSetupState();
-        if (_setup.Mode == RunMode.Installer)
+        if (_setup.Mode == RunMode.Portable)
         {
             _model.SetupNotice = "Программа сохранена. Перезапускаем…";
             // The saved copy is started before this process shuts down.
@@ -665,7 +665,7 @@ public partial class MainWindow : Window
 /// Toast message headline for one conversation. <paramref name="ConversationId"/> lets
 /// reveal exact conversation when clicking notification, not list as a whole.
 /// </summary>
-public sealed record MessageNotification(string Title, string Text, Guid? ConversationId);
+public sealed record MessageNotification(string Title, string Text, Guid? ConversationId = null);
 
 /// <summary>
 /// New messages for user in one conversation.

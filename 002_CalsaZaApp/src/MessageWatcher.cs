@@ -280,7 +280,7 @@ public sealed class MessageWatcher : IDisposable
                         var seen = _state.Get(conversation.Id)?.SeenUntil ?? known.SeenUntil;
                         // Only staff messages newer than the mark count, so the user's own
                         // messages and anything already seen or announced are ignored.
-                        var fresh = messages.Where(m => m.Sender == SenderKind.Supportstaff && m.CreatedAt > seen).ToList();
+                        var fresh = messages.Where(m => m.Sender == SenderKind.Engineer && m.CreatedAt > seen).ToList();
                         var latest = messages.Count > 0 ? messages.Max(m => m.CreatedAt) : seen;
                         // _isOnScreen is asked only when there is something to announce.
                         var onScreen = fresh.Count > 0 && _isOnScreen(conversation.Id);

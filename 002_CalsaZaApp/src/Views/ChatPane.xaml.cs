@@ -10,7 +10,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using CalsaZa.App.Views.Controls;
 using CalsaZa.Setup;
 
 namespace CalsaZa.App.Views;

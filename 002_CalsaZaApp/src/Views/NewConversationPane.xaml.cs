@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using CalsaZa.Dispatcher;
-using CalsaZa.App.Views.Controls;
 
 namespace CalsaZa.App.Views;
 
@@ -37,11 +36,11 @@ public partial class NewConversationPane : UserControl
         // Anonymous items: the XAML shows Title and uses Value as the selected value.
         ImpactBox.ItemsSource = new[]
         {
-            new { Title = "Работа остановлена", Value = Impact.Blocked },
-            new { Title = "Частично работает", Value = Impact.Degraded },
-            new { Title = "Нужна консультация", Value = Impact.Question }
+            new { Title = "Работа остановлена", Value = Impact.WorkStopped },
+            new { Title = "Частично работает", Value = Impact.PartiallyWorking },
+            new { Title = "Нужна консультация", Value = Impact.Consultation }
         };
-        // Index 1 makes Degraded the default impact.
+        // Index 1 makes PartiallyWorking the default impact.
         ImpactBox.SelectedIndex = 1;
         // Every time the pane is shown again it starts fresh.
         IsVisibleChanged += async (_, e) =>
@@ -115,8 +114,8 @@ public partial class NewConversationPane : UserControl
             DescriptionBox.Focus();
             return;
         }
-        // Falls back to Question when nothing is selected in the impact list.
-        var impact = ImpactBox.SelectedValue is Impact selected ? selected : Impact.Question;
+        // Falls back to Consultation when nothing is selected in the impact list.
+        var impact = ImpactBox.SelectedValue is Impact selected ? selected : Impact.Consultation;
         // Disabled while the request runs, so a double click cannot open two conversations. On
         // success it stays disabled until the next show resets it.
         CreateButton.IsEnabled = false;

@@ -94,7 +94,7 @@ public partial class RegistrationPane : UserControl
         // Consent can be sent as true because an unchecked box returned above. Blank phone or
         // email become null through Trimmed.
         var registration = new SelfRegistration(inn, fullName,
-            ConsentToPersonalData: true,
+            Consent: true,
             Email: Trimmed(EmailBox.Text),
             Phone: Trimmed(PhoneBox.Text));
 
