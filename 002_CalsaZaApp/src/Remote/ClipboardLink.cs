@@ -18,9 +18,6 @@ namespace CalsaZa.App.Remote;
 /// </summary>
 sealed class ClipboardLink : IClipboardLink
 {
-    /// <summary>The longest text sent to the engineer, as much as the engineer may send.</summary>
-    const int MaxText = 200000;
-
     const int WmClipboardUpdate = 0x031D;
 
     readonly Action<ClipboardCopy> _copied;
@@ -66,7 +63,7 @@ sealed class ClipboardLink : IClipboardLink
             return IntPtr.Zero;
         }
         _written = null;
-        _copied(text is null ? ClipboardCopy.Nothing : new ClipboardCopy(text.Length > MaxText ? null : text));
+        _copied(text is null ? ClipboardCopy.Nothing : new ClipboardCopy(text.Length > ClipboardCopy.MaxText ? null : text));
         return IntPtr.Zero;
     }
 

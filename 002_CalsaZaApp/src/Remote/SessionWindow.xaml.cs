@@ -2,13 +2,12 @@
  * The small window shown while an engineer is connected. It hosts the screen page (LocalPage,
  * embedded HTML and JS) in WebView2 and is the session's IRemoteScreen: the page's messages come
  * out as its events, its methods go to the page. The frames the page streams are taken here from
- * the chosen display, the way ScreenCapture takes the screen, and posted to the page, because
+ * the chosen display by ScreenCapture and posted to the page, because
  * LocalPage refuses the browser's own screen capture. Commands made before the page has loaded
  * wait for it.
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
@@ -194,18 +193,14 @@ public partial class SessionWindow : Window, IRemoteScreen
     void SendFrame()
     {
         if (!_loaded || _display is not { } display) return;
-        using var bitmap = new System.Drawing.Bitmap(display.Width, display.Height,
-            System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
-            graphics.CopyFromScreen(display.Left, display.Top, 0, 0, bitmap.Size, System.Drawing.CopyPixelOperation.SourceCopy);
-        using var stream = new MemoryStream();
-        bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
+        var jpeg = ScreenCapture.Capture(display.Left, display.Top, display.Width, display.Height,
+            System.Drawing.Imaging.ImageFormat.Jpeg);
         Post(new JsonObject
         {
             ["kind"] = "frame",
             ["width"] = display.Width,
             ["height"] = display.Height,
-            ["data"] = "data:image/jpeg;base64," + Convert.ToBase64String(stream.ToArray()),
+            ["data"] = "data:image/jpeg;base64," + Convert.ToBase64String(jpeg),
         });
     }
 

@@ -10,6 +10,9 @@ namespace CalsaZa.Remote.Exchange;
 /// </summary>
 public sealed record ClipboardCopy(string? Text, bool IsNothing = false)
 {
+    /// <summary>The longest clipboard text sent either way.</summary>
+    public const int MaxText = 200000;
+
     /// <summary>A copy with no text in it (a picture, files): nothing to send.</summary>
     public static ClipboardCopy Nothing { get; } = new(null, true);
 }

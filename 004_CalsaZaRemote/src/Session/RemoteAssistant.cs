@@ -481,7 +481,7 @@ public sealed partial class RemoteAssistant
             || session.Clipboard is not { } clipboard) return;
 
         // Empty or oversized text is not written.
-        if (text.Length == 0 || text.Length > 200000) return;
+        if (text.Length == 0 || text.Length > ClipboardCopy.MaxText) return;
 
         _log($"буфер обмена: от инженера, знаков {text.Length}");
         clipboard.Write(text);
