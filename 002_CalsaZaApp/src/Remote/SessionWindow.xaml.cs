@@ -130,7 +130,9 @@ public partial class SessionWindow : Window, IRemoteScreen
         _finished = true;
         _frames.Stop();
         Page.Dispose();
-        Close();
+        // After a close still in progress has returned: Finish also runs from inside the Closing
+        // handler (the X, or the application closing its windows), where Close would throw.
+        Dispatcher.BeginInvoke(Close);
     }
 
     void OnStop(object sender, RoutedEventArgs e) => StopRequested?.Invoke();
