@@ -103,10 +103,10 @@ public sealed class RealtimeClient : IAsyncDisposable
                 if (!ct.IsCancellationRequested)
                     Fail("Канал быстрых обновлений закрыл соединение.");
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
-                // Cancellation from the factory or the socket calls ends the loop as Stopped, not
-                // Failed.
+                // Only the client's own cancellation ends the loop as Stopped, not Failed; a timeout
+                // in the factory or the socket calls is an ordinary failure and is retried below.
                 SetState(RealtimeConnectionState.Stopped);
                 break;
             }
@@ -173,13 +173,20 @@ public sealed class RealtimeClient : IAsyncDisposable
         }, ct).ConfigureAwait(false);
 
         var buffer = new byte[16 * 1024];
+        // A message may arrive in several parts; they are gathered until its end before parsing.
+        using var message = new MemoryStream();
         while (!ct.IsCancellationRequested)
         {
             var result = await socket.ReceiveAsync(buffer.AsMemory(), ct).ConfigureAwait(false);
             if (result.MessageType == WebSocketMessageType.Close)
                 return;
 
-            var text = Encoding.UTF8.GetString(buffer, 0, result.Count).Trim();
+            message.Write(buffer, 0, result.Count);
+            if (!result.EndOfMessage)
+                continue;
+
+            var text = Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length).Trim();
+            message.SetLength(0);
             if (text.Length == 0)
                 continue;
 

@@ -6,6 +6,9 @@ public enum ApplyResult
     /// <summary>The update was applied.</summary>
     Updated = 0,
 
+    /// <summary>The new build failed and the previous build could not be restored.</summary>
+    RollbackFailed = 1,
+
     /// <summary>The previous instance is still running.</summary>
     PreviousStillRunning = 2,
 

@@ -1,7 +1,7 @@
 /*
  * RealtimeClient gives up for good on a subscription it cannot use: unusable parameters or a
- * refusal by the service end as Failed with a reason and no retry. Its pushes are checked against
- * the stand-in in SupportServiceFlowTests.
+ * refusal by the service end as Failed with a reason and no retry, while a timed-out request is
+ * retried. Its pushes are checked against the stand-in in SupportServiceFlowTests.
  */
 using CalsaZa.Dispatcher;
 
@@ -37,5 +37,24 @@ public class RealtimeClientTests
 
         Assert.Equal((RealtimeConnectionState.Failed, 1), (client.State, asked));
         Assert.NotNull(client.Failure);
+    }
+
+    [Fact]
+    public async Task A_timed_out_subscription_request_is_retried()
+    {
+        var asked = 0;
+        var retried = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        await using var client = new RealtimeClient(_ =>
+        {
+            // HttpClient reports its own timeout as a TaskCanceledException.
+            if (++asked == 2)
+                retried.TrySetResult();
+            throw new TaskCanceledException("The request was canceled due to the configured HttpClient.Timeout.");
+        }, TimeSpan.FromMilliseconds(10));
+
+        client.Start();
+        await retried.Task.WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.Equal(RealtimeConnectionState.Failed, client.State);
     }
 }
