@@ -115,6 +115,9 @@ public sealed class AgentMonitor : IAsyncDisposable
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
+            // The previous connection, dropped or failed, is released before a new one replaces it.
+            if (_client is not null)
+                await _client.DisposeAsync().ConfigureAwait(false);
             _client = await DaipcClient.ConnectAsync(pipe, ConnectTimeout, ct)
                 .ConfigureAwait(false);
         }

@@ -48,6 +48,11 @@ public sealed class ChatViewModel : INotifyPropertyChanged, IDisposable
     /// something, and PollAsync passes it as the cursor.
     /// </summary>
     private Guid? _lastMessageId;
+    /// <summary>
+    /// Set once history and the queued bubbles are shown. Until then the loop loads history again on
+    /// every pass, and only the loop delivers the outbox, so a rebuild never clears a delivered bubble.
+    /// </summary>
+    private volatile bool _historyLoaded;
     private bool _offline;
     private string _status = string.Empty;
     private RealtimeConnectionState _realtimeState;
@@ -276,8 +281,10 @@ public sealed class ChatViewModel : INotifyPropertyChanged, IDisposable
             IsPending = true,
         });
 
-        // Не ждём цикла: пытаемся доставить сразу же.
-        await FlushAsync(_stopping.Token).ConfigureAwait(false);
+        // Не ждём цикла: пытаемся доставить сразу же. Пока история не загружена, доставку ведёт цикл,
+        // и его будят сейчас.
+        if (_historyLoaded) await FlushAsync(_stopping.Token).ConfigureAwait(false);
+        else WakePolling();
     }
 
     // =====  Фоновый цикл  =====
@@ -285,12 +292,16 @@ public sealed class ChatViewModel : INotifyPropertyChanged, IDisposable
     private async Task RunAsync(CancellationToken ct)
     {
         // History loads before realtime starts and before the first poll, so the poll cursor is
-        // set. If loading fails, the cursor stays null for the first poll.
+        // set. If loading fails, the cursor stays null for the first poll, and each pass loads the
+        // history again until it succeeds.
         await LoadHistoryAsync(ct).ConfigureAwait(false);
+        // A window disposed during the history load gets no realtime client that nothing would dispose.
+        if (ct.IsCancellationRequested) return;
         StartRealtime();
 
         while (!ct.IsCancellationRequested)
         {
+            if (!_historyLoaded) await LoadHistoryAsync(ct).ConfigureAwait(false);
             // Each pass flushes queued messages before polling, so messages written here are sent
             // before newer ones are fetched.
             await FlushAsync(ct).ConfigureAwait(false);
@@ -373,6 +384,7 @@ public sealed class ChatViewModel : INotifyPropertyChanged, IDisposable
                 });
             }
 
+            _historyLoaded = true;
             // Success clears the offline flag and recomputes Status, which shows "Отправляем…"
             // while the outbox still holds messages for this conversation.
             SetOffline(false);

@@ -240,8 +240,8 @@ public sealed class MessageWatcher : IDisposable
             var previousHighWater = _state.HighWater;
             var now = _time.GetUtcNow();
             var news = new List<ConversationNews>();
-            // Holds an error from the read loop so it can be rethrown after the reminder.
-            // Cancellation is not captured and leaves at once without a reminder.
+            // Holds an error from the read loop, a request timeout included, so it can be rethrown
+            // after the reminder. Only the watcher's own cancellation leaves at once without one.
             ExceptionDispatchInfo? failure = null;
             try
             {
@@ -301,7 +301,7 @@ public sealed class MessageWatcher : IDisposable
                     }
                 }
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 // Hold the original exception while writing the already-collected checkpoints.
                 failure = ExceptionDispatchInfo.Capture(ex);

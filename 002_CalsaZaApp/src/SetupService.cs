@@ -88,7 +88,7 @@ public sealed class SetupService
         }
 
         // The provisioning reaches the elevated process as a temporary file whose path is the
-        // argument after --install-agent.
+        // argument after --install-agent; it is deleted once the elevated run has ended.
         var path = ProvisioningFile.WriteTemporary(provisioning);
         var arguments = new List<string> { "--install-agent", path };
         if (ExpectedHost is not null)
@@ -97,7 +97,14 @@ public sealed class SetupService
             arguments.Add(ExpectedHost);
         }
 
-        return RunElevated(arguments);
+        try
+        {
+            return RunElevated(arguments);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
     }
 
     private SetupOutcome DisableAdminHelp() => RunElevated(["--remove-agent"]);
