@@ -3,9 +3,9 @@
  * process named by the command to exit, and swaps in the prepared directory through
  * UpdateInstaller. It then starts the new build with "--updated-to" and the version. The build
  * counts as healthy if it is still running when the health window ends, or if it exits with code
- * 0. Otherwise the runner rolls back and relaunches the restored build with "--update-failed". If
- * the swap itself throws, the runner relaunches the existing executable with those failure
- * arguments.
+ * 0. Otherwise the runner rolls back and relaunches the restored build with "--update-failed", or
+ * reports RollbackFailed when the rollback throws. If the swap itself throws, the runner
+ * relaunches the existing executable with those failure arguments.
  */
 using System.ComponentModel;
 using System.Diagnostics;
@@ -78,7 +78,8 @@ public sealed class UpdateApplyRunner
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
-            return ApplyResult.RolledBack;
+            // The previous build is not back in place, so none is relaunched and the caller is told so.
+            return ApplyResult.RollbackFailed;
         }
 
         // The relaunch runs only after Rollback has returned without an exception, so it starts

@@ -1,7 +1,7 @@
 /*
  * The update library: the feed's order of checks, versions, staging with its refusals, the
- * workspace, and the installer's swap and rollback. The feed is an in-memory transport signed
- * with a key made for the test.
+ * workspace, the installer's swap and rollback, and the runner's report of a failed rollback. The
+ * feed is an in-memory transport signed with a key made for the test.
  */
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -151,6 +151,22 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal("old", File.ReadAllText(Path.Combine(install, "app.exe")));
         Assert.Equal("new", File.ReadAllText(Path.Combine(install + ".failed", "app.exe")));
         Assert.Throws<InvalidOperationException>(installer.Rollback);
+    }
+
+    [Fact]
+    public void Runner_does_not_report_a_rollback_that_failed()
+    {
+        var install = Folder("install", "old");
+        // The new build loses the retained previous build and fails its health check.
+        var staged = Folder("staged", "#!/bin/sh\nrm -rf \"$(dirname \"$0\").previous\"\nexit 1\n");
+        File.SetUnixFileMode(Path.Combine(staged, "app.exe"), (UnixFileMode)0b111_101_101);
+        using var old = System.Diagnostics.Process.Start("true");
+        old.WaitForExit();
+
+        var result = new UpdateApplyRunner(TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5))
+            .Run(new ApplyCommand(install, old.Id, "app.exe", []), staged, new ReleaseVersion(1, 2, 0));
+
+        Assert.Equal(ApplyResult.RollbackFailed, result);
     }
 
     [Fact]
