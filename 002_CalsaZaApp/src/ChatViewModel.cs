@@ -3,9 +3,10 @@
  * confirmation, with every change to bound properties and to the message list marshalled onto the
  * UI dispatcher. Start launches one background loop. The loop loads history and starts the
  * realtime client, then repeats three steps: flush the outbox, poll for messages newer than the
- * last seen id, and wait on a semaphore that realtime events can release early. Outgoing text is
- * enqueued in the shared outbox first and shown as a pending bubble; FlushAsync then tries
- * delivery, and a delivered bubble replaces the pending one. A screenshot or log stays in a field
+ * last seen id, and wait on a semaphore that realtime events can release early; until history has
+ * loaded, each pass loads it again first. Outgoing text is enqueued in the shared outbox first and
+ * shown as a pending bubble; FlushAsync then tries delivery (at once when history has loaded), and a
+ * delivered bubble replaces the pending one. A screenshot or log stays in a field
  * until confirmed; it is then uploaded for a ticket and sent as a message carrying that ticket.
  */
 using System.Collections.ObjectModel;
