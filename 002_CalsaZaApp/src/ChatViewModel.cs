@@ -4,7 +4,7 @@
  * UI dispatcher. Start launches one background loop. The loop loads history and starts the
  * realtime client, then repeats three steps: flush the outbox, poll for messages newer than the
  * last seen id, and wait on a semaphore that realtime events can release early; until history has
- * loaded, each pass loads it again first. Outgoing text is enqueued in the shared outbox first and
+ * loaded, it loads again after each wait. Outgoing text is enqueued in the shared outbox first and
  * shown as a pending bubble; FlushAsync then tries delivery (at once when history has loaded), and a
  * delivered bubble replaces the pending one. A screenshot or log stays in a field
  * until confirmed; it is then uploaded for a ticket and sent as a message carrying that ticket.
@@ -293,8 +293,8 @@ public sealed class ChatViewModel : INotifyPropertyChanged, IDisposable
     private async Task RunAsync(CancellationToken ct)
     {
         // History loads before realtime starts and before the first poll, so the poll cursor is
-        // set. If loading fails, the cursor stays null for the first poll, and each pass loads the
-        // history again until it succeeds.
+        // set. If loading fails, the cursor stays null for the first poll, and history loads again
+        // after each wait until it succeeds.
         await LoadHistoryAsync(ct).ConfigureAwait(false);
         // A window disposed during the history load gets no realtime client that nothing would dispose.
         if (ct.IsCancellationRequested) return;
@@ -302,7 +302,6 @@ public sealed class ChatViewModel : INotifyPropertyChanged, IDisposable
 
         while (!ct.IsCancellationRequested)
         {
-            if (!_historyLoaded) await LoadHistoryAsync(ct).ConfigureAwait(false);
             // Each pass flushes queued messages before polling, so messages written here are sent
             // before newer ones are fetched.
             await FlushAsync(ct).ConfigureAwait(false);
@@ -321,6 +320,8 @@ public sealed class ChatViewModel : INotifyPropertyChanged, IDisposable
                 // Cancellation from Dispose ends the loop quietly instead of faulting the task.
                 break;
             }
+
+            if (!_historyLoaded) await LoadHistoryAsync(ct).ConfigureAwait(false);
         }
     }
 
