@@ -1,7 +1,7 @@
 namespace CalsaZa.Setup;
 
 /// <summary>
-/// Represents the Windows service state of CalsaZa.Agent.
+/// Represents the state of the agent's Windows service.
 /// </summary>
 public enum AgentServiceState
 {

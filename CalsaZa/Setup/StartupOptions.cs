@@ -31,7 +31,7 @@ public enum StartupAction
 /// <param name="StartInTray">Whether the app starts minimized to the tray.</param>
 /// <param name="InstallationToken">The activation token passed on the command line.</param>
 /// <param name="ProvisioningPath">The provisioning file path used when installing the agent.</param>
-/// <param name="ExpectedHost">The host name the setup expects to run on.</param>
+/// <param name="ExpectedHost">The host the agent's server URL must name, or <see langword="null" />.</param>
 public sealed record StartupOptions(
 	StartupAction Action = StartupAction.Run,
 	bool StartInTray = false,
