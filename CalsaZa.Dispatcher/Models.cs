@@ -3,7 +3,7 @@ using System;
 namespace CalsaZa.Dispatcher;
 
 /// <summary>
-/// Обращение — соответствует строке списка <c>GET /v1/devices/me/conversations</c> (§7.2).
+/// Обращение — соответствует строке списка <c>GET /v1/devices/me/conversations</c>.
 /// </summary>
 public sealed record Conversation(
     Guid Id,
@@ -39,7 +39,7 @@ public sealed record Conversation(
 public sealed record NewConversation(string Direction, Impact Impact, string Text);
 
 /// <summary>
-/// Профиль устройства — ответ <c>GET /v1/devices/me</c> (§7.1).
+/// Профиль устройства — ответ <c>GET /v1/devices/me</c>.
 /// </summary>
 public sealed record DeviceProfile(
     Guid DeviceId,
@@ -63,7 +63,7 @@ public sealed record SelfRegistration(
 
 /// <summary>
 /// Результат успешной самостоятельной регистрации — ответ
-/// <c>POST /v1/devices/me/self-register</c> (§7.1).
+/// <c>POST /v1/devices/me/self-register</c>.
 /// </summary>
 public sealed record ActivationResult(
     Guid DeviceId,
