@@ -54,12 +54,11 @@ public sealed class MessageOutbox
     {
         using (_lock.EnterScope())
         {
-            var list = new List<PendingMessage>();
             // Sorted by QueuedAt so messages replay in the order the user wrote them.
-            list.AddRange(_items
+            return _items
              .Where(m => m.ConversationId == conversationId)
-             .OrderBy(m => m.QueuedAt));
-            return list;
+             .OrderBy(m => m.QueuedAt)
+             .ToList();
         }
     }
 
@@ -67,9 +66,7 @@ public sealed class MessageOutbox
     {
         using (_lock.EnterScope())
         {
-            var list = new List<PendingMessage>();
-            list.AddRange(_items.OrderBy(m => m.QueuedAt));
-            return list;
+            return _items.OrderBy(m => m.QueuedAt).ToList();
         }
     }
 
