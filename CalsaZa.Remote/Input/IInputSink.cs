@@ -1,5 +1,3 @@
-using CalsaZa.Dispatcher;
-
 namespace CalsaZa.Remote.Input;
 
 /// <summary>

@@ -7,8 +7,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using CalsaZa.Dispatcher;
-using CalsaZa.Remote.Exchange;
-using CalsaZa.Remote.Signaling;
 
 namespace CalsaZa.Remote.Session;
 

@@ -1,10 +1,6 @@
 /*
  * Defines the four outcomes of an incoming session offer: one shown, three dropped.
  */
-using System.Text.Json;
-using CalsaZa.Dispatcher;
-using CalsaZa.Remote.Signaling;
-
 namespace CalsaZa.Remote.Session;
 
 /// <summary>

@@ -8,7 +8,6 @@
  * loop stops, every pending send is cancelled and Closed fires with the reason.
  */
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Threading.Channels;
 using CalsaZa.Dispatcher;
 
