@@ -164,7 +164,7 @@ public partial class MainWindow : Window
 
     private void OnGetNewVersion(object sender, RoutedEventArgs e)
     {
-        TryOpen("https://vendor.example/pomoshnik");
+        TryOpen(ClientUpdates.DownloadPage);
     }
 
     /// <summary>
