@@ -23,7 +23,7 @@ public sealed class AgentMonitor : IAsyncDisposable
     private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(5);
 
     private readonly string _appId;
-    private readonly string _expectedServerHost;
+    private readonly string? _expectedServerHost;
     /// <summary>
     /// Guards _client: connecting, each loop request and RequestHelpAsync all take it, so only one
     /// call runs on the client at a time.

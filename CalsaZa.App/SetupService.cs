@@ -64,14 +64,14 @@ public sealed class SetupService
         SelfInstaller.Relaunch(executablePath);
     }
 
-    public Task<SetupOutcome> EnableAdminHelpAsync(AgentProvisioning provisioning)
+    public Task<SetupOutcome> EnableAdminHelpAsync(AgentProvisioning? provisioning)
     {
         return Task.Run(() => EnableAdminHelp(provisioning));
     }
 
     public Task<SetupOutcome> DisableAdminHelpAsync() => Task.Run(DisableAdminHelp);
 
-    private SetupOutcome EnableAdminHelp(AgentProvisioning provisioning)
+    private SetupOutcome EnableAdminHelp(AgentProvisioning? provisioning)
     {
         if (!HasBundledAgent) return SetupOutcome.AgentMissing;
         if (provisioning is null) return SetupOutcome.NotProvisioned;
