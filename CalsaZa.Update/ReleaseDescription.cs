@@ -162,13 +162,13 @@ public static partial class ReleaseDescriptionParser
 
         // A missing or non-string root becomes empty and is allowed; a non-empty one must match
         // PackageRootPattern, for example "app/".
-        var root2 = ReadString(value, "root") ?? string.Empty;
-        if (root2.Length > 0 && !PackageRootPattern().IsMatch(root2))
+        var packageRoot = ReadString(value, "root") ?? string.Empty;
+        if (packageRoot.Length > 0 && !PackageRootPattern().IsMatch(packageRoot))
         {
             return false;
         }
 
-        package = new ReleasePackage(file, bytes, sha, root2);
+        package = new ReleasePackage(file, bytes, sha, packageRoot);
         return true;
     }
 
