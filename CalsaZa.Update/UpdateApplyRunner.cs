@@ -38,7 +38,7 @@ public sealed class UpdateApplyRunner
         // These failure arguments are built up front because both the apply-failure path and the
         // rollback path reuse them, for example "--update-failed", "2.1.0" appended to the
         // caller's own arguments.
-        string[] relaunch = [.. command.RelaunchArguments, "--update-failed", version.ToString()];
+        string[] relaunch = [.. command.RelaunchArguments, UpdateArguments.UpdateFailed, version.ToString()];
         // If the old process is still alive after the exit timeout, the runner returns before
         // touching any file, so the installation stays as it was.
         if (!WaitForExit(command.WaitProcessId))
@@ -60,7 +60,7 @@ public sealed class UpdateApplyRunner
 
         using var process = TryStart(
             executable,
-            [.. command.RelaunchArguments, "--updated-to", version.ToString()]);
+            [.. command.RelaunchArguments, UpdateArguments.UpdatedTo, version.ToString()]);
         // Traced case by case: a null process (the launch failed) leads to rollback. A process
         // still running at 15 s returns Updated. A process that exited with code 0 inside the
         // window returns Updated. A process that exited with code 1 inside the window leads to
