@@ -90,10 +90,10 @@ public sealed class SetupService
         // The provisioning reaches the elevated process as a temporary file whose path is the
         // argument after --install-agent; it is deleted once the elevated run has ended.
         var path = ProvisioningFile.WriteTemporary(provisioning);
-        var arguments = new List<string> { "--install-agent", path };
+        var arguments = new List<string> { StartupOptions.InstallAgentSwitch, path };
         if (ExpectedHost is not null)
         {
-            arguments.Add("--expect-host");
+            arguments.Add(StartupOptions.ExpectHostSwitch);
             arguments.Add(ExpectedHost);
         }
 
@@ -107,7 +107,7 @@ public sealed class SetupService
         }
     }
 
-    private SetupOutcome DisableAdminHelp() => RunElevated(["--remove-agent"]);
+    private SetupOutcome DisableAdminHelp() => RunElevated([StartupOptions.RemoveAgentSwitch]);
 
     public void RemoveFromComputer() => _installer.Remove(ExecutablePath);
 
