@@ -23,7 +23,7 @@ namespace CalsaZa.App;
 /// Диалог со службой поддержки по одному обращению.
 ///
 /// Отправка не блокирует UI и не теряет сообщение: пока сервиса диспетчеризации нет,
-/// сообщение ждёт в <see cref="MessageOutbox"/> (план 6.1). Поэтому нажатие «Отправить»
+/// сообщение ждёт в <see cref="MessageOutbox"/>. Поэтому нажатие «Отправить»
 /// всегда завершается мгновенно — сообщение сразу появляется в истории пузырём
 /// «Отправляем…», а доставка идёт фоном.
 /// </summary>
@@ -118,21 +118,21 @@ public sealed class ChatViewModel : INotifyPropertyChanged, IDisposable
     public bool HasRealtimeWarning => ChatRealtimePresentation.HasWarning(RealtimeState);
     public string? RealtimeStatus => ChatRealtimePresentation.StatusText(RealtimeState);
 
-    // =====  Снимок экрана (план 6.4: двухшаговое подтверждение в одну минуту)  =====
+    // =====  Снимок экрана (двухшаговое подтверждение в одну минуту)  =====
 
     private byte[]? _pendingScreenshot;
     private BitmapSource? _screenshotPreview;
 
     public bool HasPendingScreenshot => _pendingScreenshot is not null;
 
-    /// <summary>Снимок, который техподдержка получит на обозрение (план 9.3).</summary>
+    /// <summary>Снимок, который техподдержка получит на обозрение.</summary>
     public BitmapSource? ScreenshotPreview { get => _screenshotPreview; private set => Set(ref _screenshotPreview, value); }
 
     /// <summary>Размер и вес того, что уйдёт следом за сообщением.</summary>
     private string _screenshotInfo = string.Empty;
     public string ScreenshotInfo { get => _screenshotInfo; private set => Set(ref _screenshotInfo, value); }
 
-    /// <summary>Снимок удержан до нажатия «Отправить» — не раньше (план 6.4).</summary>
+    /// <summary>Снимок удержан до нажатия «Отправить» — не раньше.</summary>
     public void OfferScreenshot(byte[] png)
     {
         // Decodes the PNG once, so the preview can be shown and its pixel size reported before
@@ -164,7 +164,7 @@ public sealed class ChatViewModel : INotifyPropertyChanged, IDisposable
 
     /// <summary>
     /// Снимок уходит во вложение к сообщению. Загрузка и отправка — фоновые: нажатие «Отправить»
-    /// уже вернуло управление, поэтому окно не зависает (план 6.4).
+    /// уже вернуло управление, поэтому окно не зависает.
     /// </summary>
     public async Task ConfirmScreenshotAsync(string text)
     {
@@ -184,7 +184,7 @@ public sealed class ChatViewModel : INotifyPropertyChanged, IDisposable
             "снимок экрана").ConfigureAwait(false);
     }
 
-    // =====  Журнал работы программы (план 9.4: двухшаговое подтверждение)  =====
+    // =====  Журнал работы программы (двухшаговое подтверждение)  =====
 
     private string? _pendingReport;
 
@@ -193,7 +193,7 @@ public sealed class ChatViewModel : INotifyPropertyChanged, IDisposable
     /// <summary>Текст журнала — тот самый, что уйдёт, ни буквы больше и ни буквы меньше.</summary>
     public string? ReportText => _pendingReport;
 
-    /// <summary>Журнал удержан до нажатия «Отправить журнал» — не раньше (план 9.4).</summary>
+    /// <summary>Журнал удержан до нажатия «Отправить журнал» — не раньше.</summary>
     public void OfferReport(string report) => SetReport(report);
 
     public void CancelReport() => SetReport(null);

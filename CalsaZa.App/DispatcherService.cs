@@ -13,7 +13,7 @@ using CalsaZa.Dispatcher;
 namespace CalsaZa.App;
 
 /// <summary>
-/// Связь программы с сервисом диспетчеризации (план 6.2).
+/// Связь программы с сервисом диспетчеризации.
 /// </summary>
 /// <remarks>
 /// Владеет <see cref="HttpClient"/> и единственным <see cref="TokenProvider"/> на процесс —
@@ -64,13 +64,13 @@ public sealed class DispatcherService : IDisposable
         Outbox = new MessageOutbox();
     }
 
-    /// <summary>Устройство исключили со стороны организации (бриф, п. 9.5).</summary>
+    /// <summary>Устройство исключили со стороны организации.</summary>
     public event EventHandler? DeviceRevoked;
 
     /// <summary>Компьютер отключён от службы поддержки.</summary>
     public event EventHandler? Deactivated;
 
-    /// <summary>Отключение вот-вот начнётся: любая уже идущая отправка чата должна остановиться (план 8.2).</summary>
+    /// <summary>Отключение вот-вот начнётся: любая уже идущая отправка чата должна остановиться.</summary>
     public event EventHandler? Deactivating;
 
     public string BaseAddress { get; }
@@ -117,7 +117,7 @@ public sealed class DispatcherService : IDisposable
         return result.Organization;
     }
 
-    /// <summary>Отключение от службы поддержки; ключи устройства забываются в любом случае (план 8.2).</summary>
+    /// <summary>Отключение от службы поддержки; ключи устройства забываются в любом случае.</summary>
     public async Task RevokeAsync(CancellationToken ct = default)
     {
         // Raised before the request, while the device tokens still exist.
