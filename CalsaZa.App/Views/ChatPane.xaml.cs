@@ -53,7 +53,7 @@ public partial class ChatPane : UserControl
         _model.Messages.CollectionChanged += OnMessagesChanged;
         _model.PropertyChanged += OnModelPropertyChanged;
         DraftBox.Clear();
-        ApplyScreenshotState();
+        ApplyPendingState();
         ScrollToEnd();
     }
 
@@ -65,7 +65,7 @@ public partial class ChatPane : UserControl
         // Only the two pending flags change what the composer allows, so other property changes
         // are ignored.
         if (e.PropertyName is nameof(ChatViewModel.HasPendingScreenshot) or nameof(ChatViewModel.HasPendingReport))
-            ApplyScreenshotState();
+            ApplyPendingState();
     }
 
     /// <summary>
@@ -75,7 +75,7 @@ public partial class ChatPane : UserControl
     /// Disabled buttons lose the keyboard, so focus is sent to the confirmation that is
     /// waiting, or back to the composer once nothing is.
     /// </remarks>
-    void ApplyScreenshotState()
+    void ApplyPendingState()
     {
         var pending = HasPending;
         ScreenshotButton.IsEnabled = !pending;
@@ -154,7 +154,7 @@ public partial class ChatPane : UserControl
         if (_model is null)
             return;
 
-        // Disabled so a second click cannot start an overlapping capture. ApplyScreenshotState in
+        // Disabled so a second click cannot start an overlapping capture. ApplyPendingState in
         // the outer finally decides whether it comes back.
         ScreenshotButton.IsEnabled = false;
 
@@ -177,7 +177,7 @@ public partial class ChatPane : UserControl
                 window?.Activate();
             }
             // Nothing is sent yet. The model holds the image as pending, which triggers
-            // ApplyScreenshotState through its property change.
+            // ApplyPendingState through its property change.
             _model.OfferScreenshot(png);
         }
         catch (Exception)
@@ -188,7 +188,7 @@ public partial class ChatPane : UserControl
         {
             // If the offer set a pending flag, the buttons stay disabled and focus goes to the
             // confirm button. After a failed capture they are re-enabled.
-            ApplyScreenshotState();
+            ApplyPendingState();
         }
     }
 
