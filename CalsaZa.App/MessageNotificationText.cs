@@ -38,8 +38,7 @@ internal static class MessageNotificationText
         }
 
         var single = withMessages[0];
-        var messages = single.Messages;
-        var latest = messages[^1];
+        var latest = single.Messages[^1];
         var count = single.Messages.Count;
         var title = count == 1 ? $"Обращение {single.Conversation.Number}" : $"Обращение {single.Conversation.Number}: новых сообщений {count}";
         var latestText = $"{Sender(latest)}: {Preview(latest)}";
