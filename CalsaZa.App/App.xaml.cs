@@ -10,7 +10,6 @@
 using System.Windows;
 using System.Windows.Threading;
 using CalsaZa.Agent;
-using CalsaZa.Remote.Interactive;
 using CalsaZa.Remote.Session;
 using CalsaZa.Update;
 using CalsaZa.Setup;

@@ -12,9 +12,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using System.Windows;
 using System.Windows.Media.Imaging;
-using System.Windows.Threading;
 using CalsaZa.Dispatcher;
 
 namespace CalsaZa.App;

@@ -11,9 +11,7 @@
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Interop;
 using System.Windows.Threading;
 using CalsaZa.Agent;
 using CalsaZa.Dispatcher;

@@ -6,7 +6,6 @@
  * whole snapshot back, while Set changes memory only and reaches disk with the next of those
  * calls. Reset empties memory and deletes the file, so the next check starts uninitialised.
  */
-using System.Collections.Concurrent;
 using System.IO;
 using System.Text.Json;
 using CalsaZa.Dispatcher;
