@@ -5,7 +5,6 @@
  * build feed locations from the options without checking them again. FindNewerAsync builds on
  * ReadAsync and reduces every failure to a null result.
  */
-using System.IO.Compression;
 
 namespace CalsaZa.Update;
 
