@@ -1,7 +1,5 @@
 namespace CalsaZa.Setup;
 
-using CalsaZa.Shared;
-
 /// <summary>
 /// Defines the startup-entry access required by setup services.
 /// </summary>
